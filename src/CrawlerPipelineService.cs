@@ -1,7 +1,6 @@
 using Briraria.Platform.Search.Indexer.Services.Components.Crawler;
 using Briraria.Platform.Search.Indexer.Services.Components.Metadata;
 using Briraria.Platform.Search.Indexer.Services.Crawler.Pipeline;
-using Briraria.Platform.Search.Indexer.Services.Reindex;
 using Briraria.Platform.Settings.Search.Indexer;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

@@ -1,6 +1,6 @@
 using Briraria.Platform.Search.Indexer.Services.Common;
 using Briraria.Platform.Search.Indexer.Services.Components.Crawler.Events;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 
 namespace Briraria.Platform.Search.Indexer.Services.Crawler.Pipeline;
 

@@ -1,6 +1,6 @@
 using Briraria.Platform.Search.Indexer.Services.Components;
 using Briraria.Platform.Search.Indexer.Services.Components.Crawler.Events;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 using Briraria.Platform.Settings.Search.Indexer;
 using Microsoft.Extensions.DependencyInjection;
 using System;

@@ -18,7 +18,7 @@ using Briraria.Platform.Search.Indexer.Services.Components.Crawler;
 using Briraria.Platform.Search.Indexer.Services.Components.Crawler.Events;
 using Briraria.Platform.Search.Indexer.Services.Components.Indexer;
 using Briraria.Platform.Search.Indexer.Services.Components.Metadata;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 using Briraria.Platform.Search.Indexer.Services.Components.MetadataTypeBuilder;
 using Briraria.Platform.Search.Indexer.Services.Extensions;
 using Briraria.Platform.Storage;
@@ -29,10 +29,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using JsonSerializer = System.Text.Json.JsonSerializer;
-using Briraria.Platform.Search.Indexer.Services.Sources.Cloudian;
 using Microsoft.EntityFrameworkCore;
 using Briraria.Platform.Settings.Search.Indexer;
-using Briraria.Platform.Search.Indexer.Services.Config;
 using Briraria.Platform.Storage.Blob;
 
 namespace Briraria.Platform.Search.Indexer.Services.Crawler.Pipeline

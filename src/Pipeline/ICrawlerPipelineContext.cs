@@ -1,4 +1,4 @@
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 
 namespace Briraria.Platform.Search.Indexer.Services.Crawler.Pipeline;
 

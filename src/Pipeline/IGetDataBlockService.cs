@@ -1,5 +1,5 @@
 using Briraria.Platform.Search.Indexer.Services.Components.Crawler.Events;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 
 namespace Briraria.Platform.Search.Indexer.Services.Crawler.Pipeline;
 

@@ -3,7 +3,7 @@ using Briraria.Platform.Search.Indexer.Services.Components.Crawler;
 using Briraria.Platform.Search.Indexer.Services.Components.Crawler.Events;
 using Briraria.Platform.Search.Indexer.Services.Components.Indexer;
 using Briraria.Platform.Search.Indexer.Services.Components.Metadata;
-using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
 using Microsoft.Extensions.Logging;
 using Briraria.Platform.Search.Indexer.Services.Components;
 using Briraria.Platform.Search.Indexer.Services.Components.MetadataTypeBuilder;
@@ -83,8 +83,8 @@ public class SendToElasticBlockService : ISendToElasticBlockService
                     eventsContext.EventsStringIdMap, 
                     error.Id, 
                     $"Error on {nameof(_indexerService.AddToIndexAsync)}", 
-                    error:null,
-                    responseError: error.ResponseError
+                    exception: null,
+                    exceptionMessage: error.ResponseError
                     ));
             }
         }
@@ -114,8 +114,8 @@ public class SendToElasticBlockService : ISendToElasticBlockService
                                 eventsContext.EventsStringIdMap,
                                 error.Id,
                                 $"Error on {nameof(_indexerService.AddToIndexAsync)}",
-                                error: null,
-                                responseError: error.ResponseError
+                                exception: null,
+                                exceptionMessage: error.ResponseError
                             ));
                         }
                     }
@@ -139,8 +139,8 @@ public class SendToElasticBlockService : ISendToElasticBlockService
                             eventsContext.EventsStringIdMap,
                             stringId,
                             message,
-                            error: ee,
-                            responseError: null
+                            exception: ee,
+                            exceptionMessage: null
                         );
                     }
                 }

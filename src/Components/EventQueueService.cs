@@ -1,0 +1,89 @@
+using Newtonsoft.Json;
+using Npgsql;
+using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+
+namespace Briraria.Platform.Search.Indexer.Services.Components;
+
+/// <summary>
+/// The queues in the PostgreSQL table event_queue (Sql/indexer.sql); an event is stored as JSON and
+/// read back by Json.NET, so an object id comes back as a JObject.
+/// </summary>
+public class EventQueueService : IEventQueueService
+{
+    /// <summary>
+    /// How long an event taken by GetBulkFromQueueAsync stays hidden from other readers.
+    /// </summary>
+    private const int LockSeconds = 600;
+
+    private readonly NpgsqlDataSource _dataSource;
+
+    public EventQueueService(NpgsqlDataSource dataSource)
+    {
+        _dataSource = dataSource;
+    }
+
+    public Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> GetBulkFromQueueAsync<T>(bool autoAcknowledge, long maxCount, CancellationToken cancellationToken)
+    {
+        const string taken = "SELECT id FROM event_queue WHERE queue = @queue AND (locked_until IS NULL OR locked_until < now()) ORDER BY id LIMIT @max FOR UPDATE SKIP LOCKED";
+        return autoAcknowledge
+            ? ReadAsync<T>($"DELETE FROM event_queue WHERE id IN ({taken}) RETURNING id, payload::text", cancellationToken, ("max", maxCount))
+            : ReadAsync<T>($"UPDATE event_queue SET locked_until = now() + make_interval(secs => @lock) WHERE id IN ({taken}) RETURNING id, payload::text",
+                cancellationToken, ("max", maxCount), ("lock", LockSeconds));
+    }
+
+    public Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> GetBulkFromQueueAsync<T>(Entity entity, IReadOnlyCollection<object> pendingDeliveryIdentities, long maxCount, CancellationToken cancellationToken) =>
+        ReadAsync<T>("SELECT id, payload::text FROM event_queue WHERE queue = @queue AND payload->>'ContextFieldName' = @entity AND NOT id = ANY(@pending) ORDER BY id LIMIT @max",
+            cancellationToken, ("entity", entity.NameInSource), ("pending", pendingDeliveryIdentities.Cast<long>().ToArray()), ("max", maxCount));
+
+    public async Task AddBulkToQueueAsync<T>(IEnumerable<T> events, CancellationToken cancellationToken)
+    {
+        var payloads = events.Select(e => JsonConvert.SerializeObject(e)).ToArray();
+        await using var command = CreateCommand<T>("INSERT INTO event_queue (queue, payload) SELECT @queue, unnest(@payloads)::jsonb",
+            ("payloads", payloads));
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    public async Task AcknowledgeBulkInQueueAsync<T>(IEnumerable<object> deliveryIdentities, CancellationToken cancellationToken)
+    {
+        await using var command = CreateCommand<T>("DELETE FROM event_queue WHERE queue = @queue AND id = ANY(@ids)",
+            ("ids", deliveryIdentities.Cast<long>().ToArray()));
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    public async Task PurgeAsync<T>(CancellationToken cancellationToken)
+    {
+        await using var command = CreateCommand<T>("DELETE FROM event_queue WHERE queue = @queue");
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    public async Task<long> GetItemsCountAsync<T>(CancellationToken cancellationToken)
+    {
+        await using var command = CreateCommand<T>("SELECT count(*) FROM event_queue WHERE queue = @queue");
+        return (long)(await command.ExecuteScalarAsync(cancellationToken))!;
+    }
+
+    private async Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> ReadAsync<T>(string sql, CancellationToken cancellationToken, params (string, object)[] parameters)
+    {
+        await using var command = CreateCommand<T>(sql, parameters);
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+        var events = new List<(T Event, object DeliveryIdentity)?>();
+        while (await reader.ReadAsync(cancellationToken))
+        {
+            events.Add((JsonConvert.DeserializeObject<T>(reader.GetString(1)), reader.GetInt64(0)));
+        }
+
+        return events.Count == 0 ? null : events.OrderBy(e => (long)e!.Value.DeliveryIdentity).ToList();
+    }
+
+    private NpgsqlCommand CreateCommand<T>(string sql, params (string Name, object Value)[] parameters)
+    {
+        var command = _dataSource.CreateCommand(sql);
+        command.Parameters.AddWithValue("queue", typeof(T).Name);
+        foreach (var (name, value) in parameters)
+        {
+            command.Parameters.AddWithValue(name, value);
+        }
+
+        return command;
+    }
+}
