@@ -137,7 +137,7 @@ public class CrawlerPipelineService : ICrawlerService
 
         // WhenAll rethrows a task's failure after the source is disposed, so an error still
         // propagates to the caller.
-        await Task.WhenAll(taskList).ContinueWith(_ => tokenSource.Dispose(), CancellationToken.None);
+        await Task.WhenAll(taskList).ContinueWith(all => { tokenSource.Dispose(); return all; }, CancellationToken.None).Unwrap();
     }
 
     /// <summary>

@@ -359,6 +359,9 @@ public class ReindexManager : IReindexManager
             {
                 throw new Exception("При переиндексации следующих Enitity произошли ошибки: " + string.Join(", ", exceptionEntities.Select(e => e.Name)) + ". Посмотрите логи для более подробной информации");
             }
+            // A finished run leaves nothing to resume: the next full reindex starts afresh.
+            State = IndexingState.Idle;
+            await globalCrawlerDataContext.SetStateAsync(State, cancellationToken);
             _logger.LogInformation("Reindex ok");
         }
     }

@@ -1,3 +1,5 @@
+using Briraria.Platform.Search.Indexer.Services.Components.Crawler.Events;
+using Briraria.Platform.Settings.Search.Indexer;
 using Newtonsoft.Json;
 using Npgsql;
 using static Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
@@ -6,7 +8,8 @@ namespace Briraria.Platform.Search.Indexer.Services.Components;
 
 /// <summary>
 /// The queues in the PostgreSQL table event_queue (Sql/indexer.sql); an event is stored as JSON and
-/// read back by Json.NET, so an object id comes back as a JObject.
+/// read back by Json.NET, so an object id comes back as a JObject. A dead letter is received again
+/// only CrawlerCfg.RetryReceivePeriod milliseconds after its failure.
 /// </summary>
 public class EventQueueService : IEventQueueService
 {
@@ -16,15 +19,17 @@ public class EventQueueService : IEventQueueService
     private const int LockSeconds = 600;
 
     private readonly NpgsqlDataSource _dataSource;
+    private readonly CrawlerCfg _crawlerCfg;
 
-    public EventQueueService(NpgsqlDataSource dataSource)
+    public EventQueueService(NpgsqlDataSource dataSource, CrawlerCfg crawlerCfg)
     {
         _dataSource = dataSource;
+        _crawlerCfg = crawlerCfg;
     }
 
     public Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> GetBulkFromQueueAsync<T>(bool autoAcknowledge, long maxCount, CancellationToken cancellationToken)
     {
-        const string taken = "SELECT id FROM event_queue WHERE queue = @queue AND (locked_until IS NULL OR locked_until < now()) ORDER BY id LIMIT @max FOR UPDATE SKIP LOCKED";
+        const string taken = "SELECT id FROM event_queue WHERE queue = @queue AND (locked_until IS NULL OR locked_until <= now()) ORDER BY id LIMIT @max FOR UPDATE SKIP LOCKED";
         return autoAcknowledge
             ? ReadAsync<T>($"DELETE FROM event_queue WHERE id IN ({taken}) RETURNING id, payload::text", cancellationToken, ("max", maxCount))
             : ReadAsync<T>($"UPDATE event_queue SET locked_until = now() + make_interval(secs => @lock) WHERE id IN ({taken}) RETURNING id, payload::text",
@@ -38,8 +43,9 @@ public class EventQueueService : IEventQueueService
     public async Task AddBulkToQueueAsync<T>(IEnumerable<T> events, CancellationToken cancellationToken)
     {
         var payloads = events.Select(e => JsonConvert.SerializeObject(e)).ToArray();
-        await using var command = CreateCommand<T>("INSERT INTO event_queue (queue, payload) SELECT @queue, unnest(@payloads)::jsonb",
-            ("payloads", payloads));
+        var delay = typeof(T) == typeof(DeadLetterEvent) ? _crawlerCfg.RetryReceivePeriod : 0;
+        await using var command = CreateCommand<T>("INSERT INTO event_queue (queue, payload, locked_until) SELECT @queue, unnest(@payloads)::jsonb, now() + make_interval(secs => @delay / 1000.0)",
+            ("payloads", payloads), ("delay", delay));
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
 

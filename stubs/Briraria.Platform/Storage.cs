@@ -86,14 +86,21 @@ public class StorageDbContext : DbContext, IDbContext
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<StoredFile>().HasKey(f => f.Key);
+        modelBuilder.Entity<Document>().OwnsOne(d => d.File, file =>
+        {
+            file.Property(f => f.Key).HasColumnName("file_key");
+            file.Property(f => f.Name).HasColumnName("file_name");
+            file.Property(f => f.ContentType).HasColumnName("file_contenttype");
+        });
         // Tables and columns in lower case, as storage.sql creates them.
         foreach (var entityType in modelBuilder.Model.GetEntityTypes())
         {
-            if (!entityType.IsOwned())
+            if (entityType.IsOwned())
             {
-                entityType.SetTableName(entityType.GetTableName()!.ToLowerInvariant());
+                continue;
             }
 
+            entityType.SetTableName(entityType.GetTableName()!.ToLowerInvariant());
             foreach (var property in entityType.GetProperties())
             {
                 property.SetColumnName(property.GetColumnName().ToLowerInvariant());
