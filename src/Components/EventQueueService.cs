@@ -8,15 +8,13 @@ namespace Briraria.Platform.Search.Indexer.Services.Components;
 
 /// <summary>
 /// The queues in the PostgreSQL table event_queue (Sql/indexer.sql); an event is stored as JSON and
-/// read back by Json.NET, so an object id comes back as a JObject. A dead letter is received again
-/// only CrawlerCfg.RetryReceivePeriod milliseconds after its failure.
+/// read back by Json.NET, so an object id comes back as a JObject. An event taken from a queue is
+/// held from other readers for CrawlerCfg.RetryReceivePeriod milliseconds, so one whose reader
+/// failed is received again after that; a dead letter likewise waits that long after its failure.
 /// </summary>
 public class EventQueueService : IEventQueueService
 {
-    /// <summary>
-    /// How long an event taken by GetBulkFromQueueAsync stays hidden from other readers.
-    /// </summary>
-    private const int LockSeconds = 600;
+    private const string Receivable = "queue = @queue AND (locked_until IS NULL OR locked_until <= now())";
 
     private readonly NpgsqlDataSource _dataSource;
     private readonly CrawlerCfg _crawlerCfg;
@@ -27,25 +25,20 @@ public class EventQueueService : IEventQueueService
         _crawlerCfg = crawlerCfg;
     }
 
-    public Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> GetBulkFromQueueAsync<T>(bool autoAcknowledge, long maxCount, CancellationToken cancellationToken)
-    {
-        const string taken = "SELECT id FROM event_queue WHERE queue = @queue AND (locked_until IS NULL OR locked_until <= now()) ORDER BY id LIMIT @max FOR UPDATE SKIP LOCKED";
-        return autoAcknowledge
-            ? ReadAsync<T>($"DELETE FROM event_queue WHERE id IN ({taken}) RETURNING id, payload::text", cancellationToken, ("max", maxCount))
-            : ReadAsync<T>($"UPDATE event_queue SET locked_until = now() + make_interval(secs => @lock) WHERE id IN ({taken}) RETURNING id, payload::text",
-                cancellationToken, ("max", maxCount), ("lock", LockSeconds));
-    }
+    public Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> GetBulkFromQueueAsync<T>(bool autoAcknowledge, long maxCount, CancellationToken cancellationToken) =>
+        TakeAsync<T>($"SELECT id FROM event_queue WHERE {Receivable} ORDER BY id LIMIT @max FOR UPDATE SKIP LOCKED",
+            autoAcknowledge, cancellationToken, ("max", maxCount));
 
     public Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> GetBulkFromQueueAsync<T>(Entity entity, IReadOnlyCollection<object> pendingDeliveryIdentities, long maxCount, CancellationToken cancellationToken) =>
-        ReadAsync<T>("SELECT id, payload::text FROM event_queue WHERE queue = @queue AND payload->>'ContextFieldName' = @entity AND NOT id = ANY(@pending) ORDER BY id LIMIT @max",
-            cancellationToken, ("entity", entity.NameInSource), ("pending", pendingDeliveryIdentities.Cast<long>().ToArray()), ("max", maxCount));
+        TakeAsync<T>($"SELECT id FROM event_queue WHERE {Receivable} AND payload->>'ContextFieldName' = @entity AND NOT id = ANY(@pending) ORDER BY id LIMIT @max FOR UPDATE SKIP LOCKED",
+            false, cancellationToken, ("entity", entity.NameInSource), ("pending", pendingDeliveryIdentities.Cast<long>().ToArray()), ("max", maxCount));
 
     public async Task AddBulkToQueueAsync<T>(IEnumerable<T> events, CancellationToken cancellationToken)
     {
         var payloads = events.Select(e => JsonConvert.SerializeObject(e)).ToArray();
         var delay = typeof(T) == typeof(DeadLetterEvent) ? _crawlerCfg.RetryReceivePeriod : 0;
-        await using var command = CreateCommand<T>("INSERT INTO event_queue (queue, payload, locked_until) SELECT @queue, unnest(@payloads)::jsonb, now() + make_interval(secs => @delay / 1000.0)",
-            ("payloads", payloads), ("delay", delay));
+        await using var command = CreateCommand<T>("INSERT INTO event_queue (queue, payload, locked_until) SELECT @queue, unnest(@payloads)::jsonb, now() + make_interval(secs => @period / 1000.0)",
+            ("payloads", payloads), ("period", delay));
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
 
@@ -68,9 +61,12 @@ public class EventQueueService : IEventQueueService
         return (long)(await command.ExecuteScalarAsync(cancellationToken))!;
     }
 
-    private async Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> ReadAsync<T>(string sql, CancellationToken cancellationToken, params (string, object)[] parameters)
+    private async Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> TakeAsync<T>(string taken, bool autoAcknowledge, CancellationToken cancellationToken, params (string, object)[] parameters)
     {
-        await using var command = CreateCommand<T>(sql, parameters);
+        var sql = autoAcknowledge
+            ? $"DELETE FROM event_queue WHERE id IN ({taken}) RETURNING id, payload::text"
+            : $"UPDATE event_queue SET locked_until = now() + make_interval(secs => @period / 1000.0) WHERE id IN ({taken}) RETURNING id, payload::text";
+        await using var command = CreateCommand<T>(sql, parameters.Append(("period", _crawlerCfg.RetryReceivePeriod)).ToArray());
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         var events = new List<(T Event, object DeliveryIdentity)?>();
         while (await reader.ReadAsync(cancellationToken))

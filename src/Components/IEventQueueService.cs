@@ -8,13 +8,15 @@ namespace Briraria.Platform.Search.Indexer.Services.Components;
 public interface IEventQueueService
 {
     /// <summary>
-    /// Takes up to maxCount events, held from other readers for a while; null when the queue is empty.
+    /// Takes up to maxCount events, held from other readers until acknowledged or a while has passed;
+    /// null when the queue is empty.
     /// With autoAcknowledge they are removed at once.
     /// </summary>
     Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> GetBulkFromQueueAsync<T>(bool autoAcknowledge, long maxCount, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Up to maxCount events of the entity, leaving out those still pending; null when there are none.
+    /// Takes up to maxCount events of the entity, leaving out those still pending; null when there are
+    /// none.
     /// </summary>
     Task<IReadOnlyCollection<(T Event, object DeliveryIdentity)?>> GetBulkFromQueueAsync<T>(Entity entity, IReadOnlyCollection<object> pendingDeliveryIdentities, long maxCount, CancellationToken cancellationToken);
 

@@ -5,7 +5,7 @@ CREATE TABLE IF NOT EXISTS event_queue (
     queue text NOT NULL,
     -- the event as JSON: {"Id": <key>, "TypeId": <entity's TypeId>, "ContextFieldName": <entity's NameInSource>}
     payload jsonb NOT NULL,
-    -- not received before then: a reader holds the events it takes, a dead letter waits RetryReceivePeriod
+    -- not received before then: taken events and new dead letters wait RetryReceivePeriod
     locked_until timestamptz
 );
 
