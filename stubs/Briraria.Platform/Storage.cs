@@ -92,6 +92,7 @@ public class StorageDbContext : DbContext, IDbContext
             file.Property(f => f.Name).HasColumnName("file_name");
             file.Property(f => f.ContentType).HasColumnName("file_contenttype");
         });
+        modelBuilder.Entity<Document>().Navigation(d => d.File).IsRequired();
         // Tables and columns in lower case, as storage.sql creates them.
         foreach (var entityType in modelBuilder.Model.GetEntityTypes())
         {
