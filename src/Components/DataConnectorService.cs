@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 
 namespace Briraria.Platform.Search.Indexer.Services.Components;
@@ -16,14 +17,12 @@ public class DataConnectorService : IDataConnectorService
         _dbContext = dbContext;
     }
 
-    public Type GetContextType(string nameInSource) =>
-        (_dbContext.GetType().GetProperty(nameInSource)
-         ?? throw new NotSupportedException($"Набор {nameInSource} не найден в контексте хранилища")).PropertyType.GetGenericArguments()[0];
+    public Type GetContextType(string nameInSource) => GetSet(nameInSource).PropertyType.GetGenericArguments()[0];
 
     public IQueryable<object> GetObjectsQuery(string nameInSource, Expression where, Expression select = null, ParameterExpression processParameter = null, Type type = null)
     {
-        var entityType = GetContextType(nameInSource);
-        var query = (IQueryable)_dbContext.GetType().GetProperty(nameInSource)!.GetValue(_dbContext)!;
+        var query = (IQueryable)GetSet(nameInSource).GetValue(_dbContext)!;
+        var entityType = query.ElementType;
         if (where != null)
         {
             var predicate = where as LambdaExpression ?? Expression.Lambda(where, processParameter);
@@ -39,6 +38,10 @@ public class DataConnectorService : IDataConnectorService
 
         return (IQueryable<object>)query;
     }
+
+    private PropertyInfo GetSet(string nameInSource) =>
+        _dbContext.GetType().GetProperty(nameInSource)
+        ?? throw new NotSupportedException($"Набор {nameInSource} не найден в контексте хранилища");
 
     public async Task FillCustomAsync(object obj, string nameInSource, Expression filter, ParameterExpression parameter, CancellationToken cancellationToken)
     {
