@@ -329,8 +329,8 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler
                         objects = await query.ToListAsync(cancellationToken);
                     }
 
-                    // Обработка ошибок, там где не удалось получить объекты(БД).
-                    if (objects.Count > 0)
+                    // Обработка ошибок, там где не удалось получить объекты(БД): ids that none of
+                    // the loaded records carries are deleted, even when none was loaded.
                     {
                         var foundIds = objects.Select(x => x.GetType().GetField(entityPrimaryKeyName).GetValue(x).ToString()).ToHashSet();
 

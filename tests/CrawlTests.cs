@@ -29,12 +29,15 @@ public class CrawlTests
         _environment.AddOrder(10, (100, "Стол", 2));
         _environment.AddOrder(11);
         await _environment.PutDocumentAsync("document", "98");
+        await _environment.PutDocumentAsync("order", "97");
         _environment.Enqueue("UpdateEvent", "{\"Id\": 1, \"TypeId\": 1, \"ContextFieldName\": \"Documents\"}");
         _environment.Enqueue("UpdateEvent", "{\"Id\": 4, \"TypeId\": 1, \"ContextFieldName\": \"Documents\"}");
         _environment.Enqueue("UpdateEvent", "{\"Id\": 98, \"TypeId\": 1, \"ContextFieldName\": \"Documents\"}");
         _environment.Enqueue("UpdateEvent", "{\"Id\": 10, \"TypeId\": 2, \"ContextFieldName\": \"Orders\"}");
         _environment.Enqueue("DeadLetterEvent", "{\"Id\": 2, \"TypeId\": 1, \"ContextFieldName\": \"Documents\", \"ReceiveCount\": 1}");
         _environment.Enqueue("DeadLetterEvent", "{\"Id\": 3, \"TypeId\": 1, \"ContextFieldName\": \"Documents\", \"ReceiveCount\": 2}");
+        // The only order of its batch, and gone.
+        _environment.Enqueue("DeadLetterEvent", "{\"Id\": 97, \"TypeId\": 2, \"ContextFieldName\": \"Orders\"}");
         _environment.Enqueue("ReindexEvent", "{\"Id\": {\"Id\": 11}, \"TypeId\": 2, \"ContextFieldName\": \"Orders\"}");
 
         await using var services = _environment.Build(("CrawlerCfg:IndexThreadsCount", "2"));
@@ -48,6 +51,7 @@ public class CrawlTests
         Assert.Equal(IndexerEnvironment.Base64("два"), (string)(await _environment.GetDocumentAsync("document", "2"))!["content"]!["File"]!["ContentBase64"]);
         Assert.Equal("Заказ N-10: Клиент 10", (string)(await _environment.GetDocumentAsync("order", "10"))!["main"]!["Summary"]);
         Assert.Null(await _environment.GetDocumentAsync("document", "98"));
+        Assert.Null(await _environment.GetDocumentAsync("order", "97"));
         Assert.Empty(_environment.Column("SELECT id FROM event_queue WHERE queue IN ('UpdateEvent', 'ReindexEvent')"));
         var deadLetters = _environment.Queue("DeadLetterEvent").ToDictionary(e => (int)e["Id"]!);
         Assert.Equal([3, 4], deadLetters.Keys.Order());
