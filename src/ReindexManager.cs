@@ -123,7 +123,7 @@ public class ReindexManager : IReindexManager
                 {
                     // The count is raised before the task starts, so the loop cannot start more
                     // workers than the limit before the new one runs. The worker lowers it again
-                    // in finally.
+                    // in finally, which runs even when cancellation comes first.
                     Interlocked.Increment(ref activeThreads);
                     var task = Task.Run(async () =>
                     {
@@ -221,23 +221,24 @@ public class ReindexManager : IReindexManager
                                             var fieldValue = field.GetValue(lastId);
                                             var propertyField = Expression.PropertyOrField(parameter, field.Name);
                                             var lastIdConstant = ExpressionHelper.GetConvertedConstant(fieldValue, field.FieldType);
-                                            // For a string field, the filter built so far is
-                                            // replaced, not extended, because string.Compare is
-                                            // needed in place of >= for strings. Only the equality
-                                            // part still covers every field.
-                                            if (fieldValue is string)
+                                            // Rows after the key in the sort order: equal on every
+                                            // earlier field and greater on this one. A string field
+                                            // needs string.Compare in place of >.
+                                            if (field.FieldType == typeof(string))
                                             {
-                                                queryExpression = Expression.GreaterThanOrEqual(
+                                                queryExpression = Expression.OrElse(queryExpression ?? Expression.Constant(false),
+                                                    Expression.AndAlso(equalityExpression ?? equalityBeginning, Expression.GreaterThan(
                                                     Expression.Call(typeof(string), "Compare", Type.EmptyTypes,
                                                         propertyField, lastIdConstant),
-                                                    Expression.Constant(0));
+                                                    Expression.Constant(0))));
                                             }
                                             else
                                             {
-                                                queryExpression = Expression.AndAlso(queryExpression ?? equalityBeginning,
-                                                    Expression.GreaterThanOrEqual(
+                                                queryExpression = Expression.OrElse(queryExpression ?? Expression.Constant(false),
+                                                    Expression.AndAlso(equalityExpression ?? equalityBeginning,
+                                                    Expression.GreaterThan(
                                                         propertyField,
-                                                        lastIdConstant));
+                                                        lastIdConstant)));
                                             }
 
                                             equalityExpression = Expression.AndAlso(equalityExpression ?? equalityBeginning,
@@ -298,10 +299,10 @@ public class ReindexManager : IReindexManager
                                     catch (Exception exBulkAdd)
                                     {
                                        _logger.LogError(exBulkAdd, $"ADD TO QUEUE EXCEPTION. ENTITY_TYPE: {entityType}. ID: {JsonConvert.SerializeObject(lastId ?? "")}");
+                                       throw;
                                     }
-                                    // The saved key moves forward even when queueing this page
-                                    // failed. That failure is only logged, so those rows are not
-                                    // retried on resume.
+                                    // The saved key moves forward only once the page is queued; a
+                                    // failed page fails the entity, and a resumed run queues it again.
                                     lastId = ids.LastOrDefault();
 
                                     // An empty page leaves the saved key alone, so the last real
@@ -328,7 +329,7 @@ public class ReindexManager : IReindexManager
                         {
                             Interlocked.Decrement(ref activeThreads);
                         }
-                    }, cancellationToken);
+                    });
                     
                     tasks.Add(task);
                 }

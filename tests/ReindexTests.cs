@@ -83,6 +83,38 @@ public class ReindexTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => manager.ReindexAsync(entities, CancellationToken.None));
     }
 
+    [Fact]
+    public async Task Reindex_PagesInTheOrderOfTheWholeKey_AndResumesAPageThatWasNotQueued()
+    {
+        // Order lines as a root entity keyed by order, product and quantity: a later line may be
+        // smaller in a later field, and the first one has no product.
+        var metadataFile = Path.Combine(Path.GetTempPath(), "indexer-tests-lines.json");
+        File.WriteAllText(metadataFile, """
+            { "Entities": [ { "Name": "OrderLine", "NameInSource": "OrderLines", "TypeId": 3, "IsRoot": true, "Properties": [
+                { "Name": "OrderId", "Type": "Long", "IsPrimaryKey": true },
+                { "Name": "Product", "Type": "Default", "IsPrimaryKey": true },
+                { "Name": "Quantity", "Type": "Long", "IsPrimaryKey": true } ] } ] }
+            """);
+        _environment.AddOrder(20, (200, "", 2));
+        _environment.AddOrder(21, (201, "B", 5), (202, "C", 0));
+        _environment.AddOrder(22, (203, "A", 1));
+        _environment.Execute("UPDATE orderlines SET product = NULL WHERE id = 200");
+        await using var services = _environment.Build(("MetadataFile", metadataFile), ("CrawlerCfg:MaxItemsGetCount", "1"));
+
+        // A page that can't be queued fails the run, and its key is not saved.
+        _environment.Execute("ALTER TABLE event_queue ADD CONSTRAINT no_reindex CHECK (queue <> 'ReindexEvent')");
+        await Assert.ThrowsAsync<Exception>(() => IndexerEnvironment.RunAsync(services, "reindex"));
+        _environment.Execute("ALTER TABLE event_queue DROP CONSTRAINT no_reindex");
+        Assert.Equal(["Canceling"], _environment.Column("SELECT state FROM crawler_state"));
+        Assert.Equal(["null"], _environment.Column("SELECT last_id::text FROM crawler_last_indexed"));
+
+        await IndexerEnvironment.RunAsync(services, "reindex");
+        Assert.Equal(
+            ["{\"OrderId\":20,\"Product\":null,\"Quantity\":2}", "{\"OrderId\":21,\"Product\":\"B\",\"Quantity\":5}",
+             "{\"OrderId\":21,\"Product\":\"C\",\"Quantity\":0}", "{\"OrderId\":22,\"Product\":\"A\",\"Quantity\":1}"],
+            QueuedIds("OrderLines"));
+    }
+
     public class Row
     {
         public long Id { get; set; }
