@@ -85,8 +85,9 @@ internal static class CrawlerHelper
 
                 object[] children;
 
-                // A null child throws here. An array value is recursed per element with the
+                // A null child has nothing to fill. An array value is recursed per element with the
                 // element type, so each element is filled against the child entity.
+                if (child is null) continue;
                 if (child.GetType().IsArray)
                 {
                     children = (object[])child;

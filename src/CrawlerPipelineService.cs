@@ -65,7 +65,7 @@ public class CrawlerPipelineService : ICrawlerService
 
         // A linked source lets the first finished task cancel all the others without cancelling
         // the caller's token.
-        CancellationTokenSource tokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        using CancellationTokenSource tokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         var cancelToken = tokenSource.Token;
 
         var resultMetadata = await _sourceMetadataService.GetMetadataAsync(cancelToken);
@@ -105,9 +105,9 @@ public class CrawlerPipelineService : ICrawlerService
         var dlqTask = CreateWrappedTask(
                            async () =>
                            {
-                               // The loop checks the outer token, so after an internal cancel it
-                               // ends only when the delay or the DLQ call throws on cancelDelete.
-                               while (!cancellationToken.IsCancellationRequested)
+                               // The loop and its delay check the linked token, so the first task
+                               // to end stops it too.
+                               while (!cancelToken.IsCancellationRequested)
                                {
                                    var count = 0;
                                    using (var scope = _serviceScopeFactory.CreateScope())
@@ -119,7 +119,7 @@ public class CrawlerPipelineService : ICrawlerService
                                    if (count == 0)
                                    {
                                        // если текущий обработчик ничего не вычитал из dlq, делаем задержку, чтобы не пытаться что-то делать, если из очереди не вычитано сообщений
-                                       await Task.Delay(DelayDefault, cancellationToken);
+                                       await Task.Delay(DelayDefault, cancelToken);
                                    }
                                }
                            },

@@ -86,6 +86,16 @@ public class PipelineTests
             var error = await Assert.ThrowsAsync<IndexerException>(() => IndexerEnvironment.RunAsync(services, "pipeline"));
             Assert.Equal(string.Format(Services.Properties.Resources.DeadLetterQueueOverflowError, 2, 1), error.Message);
         }
+
+        // A failed pipeline stops the dead-letter loop too, without waiting out its delay.
+        _environment.Execute("TRUNCATE event_queue");
+        _environment.Enqueue("UpdateEvent", "{\"Id\": \"abc\", \"TypeId\": 1, \"ContextFieldName\": \"Documents\"}");
+        await using (var services = _environment.Build())
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            await Assert.ThrowsAnyAsync<Exception>(() => IndexerEnvironment.RunAsync(services, "pipeline"));
+            Assert.InRange(watch.Elapsed, TimeSpan.Zero, TimeSpan.FromSeconds(30));
+        }
     }
 
     [Fact]

@@ -185,10 +185,10 @@ public class EventsProcessPipeline<TEvent> : IDisposable
                 {
                     if (item.HasValue)
                     {
-                        _batchBlock.Post(item.Value.Event);
-                        // Each posted event is also recorded with its delivery identity so it can
-                        // later be matched on commit.
+                        // Each event is recorded with its delivery identity before it is posted,
+                        // so the commit of its batch always finds it.
                         _eventsDataBuffer.PutEvent(item.Value);
+                        _batchBlock.Post(item.Value.Event);
 
                         // This is backpressure. The producer stalls while the buffer holds more
                         // than MaxBufferSize entries, so fetching stops until downstream stages

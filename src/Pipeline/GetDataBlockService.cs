@@ -80,7 +80,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler.Pipeline
         {
             var sw = Stopwatch.StartNew();
             var eventContextList = new List<EventsContext<TEvent>>();
-            var responseExceptionList = new List<string>();
+            var responseExceptionList = new HashSet<string>();
             var objectsProcessed = new HashSet<string>();
             // A blob provider registered under the event type takes precedence over the default
             // registration.
