@@ -25,14 +25,14 @@ public class ExcelBlobTextExtractor : IBlobTextExtractor
 		public Task<string> ExtractAsync(Stream stream, CancellationToken cancellationToken)
 		{
 				var str = new StringBuilder();
-				var workbook = new Workbook(stream);
+				using var workbook = new Workbook(stream);
 
 				foreach (Worksheet worksheet in workbook.Worksheets)
 				{
 
 						var cells = worksheet.Cells;
 
-						var maxColumn = cells.Columns.Count;
+						var maxColumn = cells.MaxDataColumn + 1;
 
 						var rows = cells.Rows;
 

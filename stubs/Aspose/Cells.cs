@@ -9,13 +9,15 @@ public class License
         throw new InvalidOperationException($"Aspose.Cells licence '{licenseName}' refused: this stand-in has no licence key and accepts none.");
 }
 
-public class Workbook
+public class Workbook : IDisposable
 {
     private readonly XLWorkbook _workbook;
 
     public Workbook(Stream stream) => _workbook = new XLWorkbook(stream);
 
     public IEnumerable<Worksheet> Worksheets => _workbook.Worksheets.Select(ws => new Worksheet(ws));
+
+    public void Dispose() => _workbook.Dispose();
 }
 
 public class Worksheet
@@ -29,22 +31,14 @@ public class Cells
 {
     private readonly IXLWorksheet _sheet;
 
-    internal Cells(IXLWorksheet sheet)
-    {
-        _sheet = sheet;
-        Columns = new ColumnCollection(sheet.LastColumnUsed()?.ColumnNumber() ?? 0);
-    }
+    internal Cells(IXLWorksheet sheet) => _sheet = sheet;
 
-    public ColumnCollection Columns { get; }
+    /// <summary>
+    /// The zero-based index of the last column that holds a value, -1 on an empty sheet.
+    /// </summary>
+    public int MaxDataColumn => (_sheet.LastColumnUsed()?.ColumnNumber() ?? 0) - 1;
 
     public IEnumerable<Row> Rows => _sheet.RowsUsed().Select(r => new Row(r));
-}
-
-public class ColumnCollection
-{
-    internal ColumnCollection(int count) => Count = count;
-
-    public int Count { get; }
 }
 
 public class Row
