@@ -199,10 +199,10 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler
                             {
                                 // Only File properties are handled here. A record without a file
                                 // keeps the field's default value in the dynamic object.
-                                var file = entityObject == null
+                                var file = entityKeyed[property.Name] is not Handle handle
                                     ? null
                                     : await GetFileAsync(middlewareContextFactory, handleStreamAccessor,
-                                        entityKeyed[property.Name] as Handle, cancellationToken);
+                                        handle, cancellationToken);
                                 if (file is not null)
                                 {
                                     field.SetValue(data, file);
@@ -422,6 +422,8 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler
                     var per = (singleObjectType.GetField(prop.GetName)
                                ?? throw new NotSupportedException())
                         .GetValue(child);
+                    // A relation without a value has nothing to fill.
+                    if (per is null) continue;
 
                     await SetCustomAsync(metadata, childEntity, childEntityType, per, dataConnector, files, cancellationToken);
 
@@ -444,47 +446,48 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler
             var manualIds = new List<object>();
 
             // The shape of ids[0] decides how every id is read, so a mixed array is not handled
-            // consistently. An empty array throws on this index access.
-            if (ids[0].GetType().IsPrimitive)
+            // consistently. An empty array throws on this index access. A plain value (a number,
+            // a string, a Guid or such a JSON element) is read as JSON of the key values or, failing
+            // that, as the one key's value.
+            if (ids[0].GetType().IsPrimitive || ids[0] is string or Guid or System.Text.Json.JsonElement { ValueKind: not System.Text.Json.JsonValueKind.Object })
             {
                 foreach (var id in ids)
                 {
                     var primitiveStr = (id.ToString() ?? "");
                     try
                     {
-                        var dynamicId = JsonConvert.DeserializeObject(primitiveStr);
+                        var dynamicId = JsonConvert.DeserializeObject<ExpandoObject>(primitiveStr);
                         manualIds.Add(dynamicId);
                     }
                     catch
                     {
                         // The fallback exists only for single-key entities. The raw string is
-                        // converted to the key property's type and stored under Id.
+                        // converted to the key property's type and stored under the key's name.
                         if (keys.Count != 1) throw;
 
                         var keyPropertyType = type.GetProperty(keys.First().Name)?.PropertyType;
                         if (keyPropertyType is null) throw new ArgumentOutOfRangeException();
                         var t = keyPropertyType;
                         dynamic currentETypeId = new ExpandoObject();
-                        currentETypeId.Id = TypeDescriptor.GetConverter(t).ConvertFromInvariantString(primitiveStr);
+                        ((IDictionary<string, object>)currentETypeId)[keys.First().Name] = TypeDescriptor.GetConverter(t).ConvertFromInvariantString(primitiveStr);
                         manualIds.Add(currentETypeId);
                     }
                 }
             }
-
-            if (ids[0] is System.Text.Json.JsonElement)
+            else if (ids[0] is System.Text.Json.JsonElement)
             {
                 foreach (var id in ids)
                 {
                     if (id is System.Text.Json.JsonElement element)
                     {
-                        var dynamicId = JsonConvert.DeserializeObject(element.ToString());
+                        var dynamicId = JsonConvert.DeserializeObject<ExpandoObject>(element.ToString());
                         manualIds.Add(dynamicId);
                     }
                 }
             }
             // A JObject is read key by key, and each value is converted to the matching entity
             // property type. A key unknown to the entity throws.
-            if (ids[0] is Newtonsoft.Json.Linq.JObject)
+            else if (ids[0] is Newtonsoft.Json.Linq.JObject)
             {
                 foreach (var id in ids)
                 {

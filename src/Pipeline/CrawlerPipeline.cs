@@ -48,13 +48,13 @@ public class CrawlerPipeline : IDisposable
                 sw.Start();
                 var scope = serviceScopeFactory.CreateScope();
                 var serviceProvider = scope.ServiceProvider;
-                var appSettingsService = serviceProvider.GetRequiredService<IAppSettingsService>();
-                var crawlerCfg = await appSettingsService.GetAsync<CrawlerCfg>("Default",
-                    cancellationToken);
-                var eventQueueService = serviceProvider.GetRequiredService<IEventQueueService>();
 
                 try
                 {
+                    var appSettingsService = serviceProvider.GetRequiredService<IAppSettingsService>();
+                    var crawlerCfg = await appSettingsService.GetAsync<CrawlerCfg>("Default",
+                        cancellationToken);
+                    var eventQueueService = serviceProvider.GetRequiredService<IEventQueueService>();
                     var dlqCount = await eventQueueService.GetItemsCountAsync<DeadLetterEvent>(cancellationToken);
 
                     // The limit falls back to 10000 when unset; e.g. 10001 dead letters with
@@ -95,8 +95,8 @@ public class CrawlerPipeline : IDisposable
                         sendToIndexPipeline.Complete();
 
                         // ContinueWith keeps a faulted send from throwing here; the error is
-                        // logged and the pipeline token cancelled, yet acknowledge below still
-                        // runs.
+                        // logged and the pipeline token cancelled, and the check below then skips
+                        // acknowledge, so the events stay in the queue.
                         await sendToIndexPipeline.Completion.ContinueWith(task =>
                         {
                             if (task.Status != TaskStatus.Faulted) return;
@@ -104,6 +104,7 @@ public class CrawlerPipeline : IDisposable
                             logger.LogError(task.Exception, "При отправке в индекс ошибка");
                             tokenSource.Cancel();
                         });
+                        tokenSource.Token.ThrowIfCancellationRequested();
                     }
 
                     // Runs only after every entity's batches have been sent.
@@ -179,6 +180,10 @@ public class CrawlerPipeline : IDisposable
 
             return;
         }
+
+        // With no entity to run, nothing comes out to complete the buffer, so it completes here.
+        if (count == 0)
+            _bufferBlock.Complete();
 
         while (await _processBlock.OutputAvailableAsync())
         {
