@@ -224,22 +224,22 @@ public class ReindexManager : IReindexManager
                                             // Rows after the key in the sort order: equal on every
                                             // earlier field and greater on this one. A string field
                                             // needs string.Compare in place of >.
+                                            Expression greaterExpression;
                                             if (field.FieldType == typeof(string))
                                             {
-                                                queryExpression = Expression.OrElse(queryExpression ?? Expression.Constant(false),
-                                                    Expression.AndAlso(equalityExpression ?? equalityBeginning, Expression.GreaterThan(
+                                                greaterExpression = Expression.GreaterThan(
                                                     Expression.Call(typeof(string), "Compare", Type.EmptyTypes,
                                                         propertyField, lastIdConstant),
-                                                    Expression.Constant(0))));
+                                                    Expression.Constant(0));
                                             }
                                             else
                                             {
-                                                queryExpression = Expression.OrElse(queryExpression ?? Expression.Constant(false),
-                                                    Expression.AndAlso(equalityExpression ?? equalityBeginning,
-                                                    Expression.GreaterThan(
+                                                greaterExpression = Expression.GreaterThan(
                                                         propertyField,
-                                                        lastIdConstant)));
+                                                        lastIdConstant);
                                             }
+                                            queryExpression = Expression.OrElse(queryExpression ?? Expression.Constant(false),
+                                                Expression.AndAlso(equalityExpression ?? equalityBeginning, greaterExpression));
 
                                             equalityExpression = Expression.AndAlso(equalityExpression ?? equalityBeginning,
                                                 Expression.Equal(propertyField, lastIdConstant));
