@@ -61,7 +61,7 @@ internal static class CrawlerHelper
                 // ToDictionary throws if two primary key properties share a name.
                 foreach (var (name, id) in keys.ToDictionary(f => f, f => objectType.GetPropertyOrField(f).Item1.GetValue(obj)))
                 {
-                    customEntityObj[name] = id;;
+                    customEntityObj[name] = id;
                 }
 
                 var typeParam = ExpressionHelper.GetExpressionParameter(entityType);

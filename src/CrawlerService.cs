@@ -277,7 +277,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler
                                         {
                                             Handle = keyedEntity[property.Name] as Handle,
                                             UserId = UserId,
-                                            MaxFileSizeInBytes = _crawlerSettings.MaxFileSizeInBytes is not 0 ? (long)_crawlerSettings.MaxFileSizeInBytes : MaxFileSizeInBytes
+                                            MaxFileSizeInBytes = _crawlerSettings.MaxFileSizeInBytes is not 0 ? _crawlerSettings.MaxFileSizeInBytes : MaxFileSizeInBytes
                                         };
 
                                         info = await dataFileProvider.GetDataFileInfoAsync(arguments, cancellationToken);

@@ -453,7 +453,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler
             {
                 foreach (var id in ids)
                 {
-                    var primitiveStr = (id.ToString() ?? "");
+                    var primitiveStr = id.ToString() ?? "";
                     try
                     {
                         var dynamicId = JsonConvert.DeserializeObject<ExpandoObject>(primitiveStr);
@@ -467,9 +467,8 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler
 
                         var keyPropertyType = type.GetProperty(keys.First().Name)?.PropertyType;
                         if (keyPropertyType is null) throw new ArgumentOutOfRangeException();
-                        var t = keyPropertyType;
                         dynamic currentETypeId = new ExpandoObject();
-                        ((IDictionary<string, object>)currentETypeId)[keys.First().Name] = TypeDescriptor.GetConverter(t).ConvertFromInvariantString(primitiveStr);
+                        ((IDictionary<string, object>)currentETypeId)[keys.First().Name] = TypeDescriptor.GetConverter(keyPropertyType).ConvertFromInvariantString(primitiveStr);
                         manualIds.Add(currentETypeId);
                     }
                 }
@@ -498,8 +497,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler
                         var propertyType = type.GetProperty(key)?.PropertyType;
                         if (propertyType == null)
                             throw new ArgumentOutOfRangeException(key);
-                        var t = propertyType;
-                        (eTypeKeys as IDictionary<string, object>)[key] = value?.ToObject(t);
+                        (eTypeKeys as IDictionary<string, object>)[key] = value?.ToObject(propertyType);
                     }
 
                     manualIds.Add(eTypeKeys);

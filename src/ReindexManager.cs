@@ -252,7 +252,7 @@ public class ReindexManager : IReindexManager
                                         queryExpression = Expression.AndAlso(queryExpression, Expression.Not(equalityExpression));
                                     }
 
-                                    var objects = (IQueryable<object>)connectorService
+                                    var objects = connectorService
                                         .GetObjectsQuery(entity.NameInSource, queryExpression, selector, parameter, type);
                                     if (objects == null)
                                     {

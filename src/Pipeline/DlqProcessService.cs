@@ -57,7 +57,7 @@ public class DlqProcessService : IDlqProcessService
 				var metadata = await _sourceMetadataService.GetMetadataAsync(cancellationToken);
 
 				// Takes up to the configured batch size; a null result means nothing to do.
-				var batchQueueEvents = await (_eventQueueService.GetBulkFromQueueAsync<DeadLetterEvent>(false, _crawlerCfg.MaxItemsGetCount, cancellationToken));
+				var batchQueueEvents = await _eventQueueService.GetBulkFromQueueAsync<DeadLetterEvent>(false, _crawlerCfg.MaxItemsGetCount, cancellationToken);
 
 				if (batchQueueEvents == null)
 				{

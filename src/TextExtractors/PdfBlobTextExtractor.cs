@@ -27,9 +27,7 @@ public class PdfBlobTextExtractor : IBlobTextExtractor
 				var textAbsorber = new TextAbsorber();
 				document.Pages.Accept(textAbsorber);
 
-				var result = textAbsorber.Text;
-
-				return Task.FromResult(result);
+				return Task.FromResult(textAbsorber.Text);
 		}
 
 		#endregion
