@@ -5,6 +5,7 @@ using Briraria.Platform.Search.Indexer.Services.Components;
 using Briraria.Platform.Search.Indexer.Services.Components.Crawler.Events;
 using Briraria.Platform.Search.Indexer.Services.Components.Indexer;
 using Briraria.Platform.Search.Indexer.Services.Components.Metadata.SourceMetadata;
+using Briraria.Platform.Search.Indexer.Services.Crawler.Briraria.Platform.Settings.Search.Indexer;
 using Briraria.Platform.Search.Indexer.Services.Properties;
 using Briraria.Platform.Settings.Search.Indexer;
 using Microsoft.Extensions.DependencyInjection;
@@ -59,7 +60,7 @@ public class CrawlerPipeline : IDisposable
 
                     // The limit falls back to 10000 when unset; e.g. 10001 dead letters with
                     // ContinueIndexerOnDlqOverflow false stops the whole pipeline.
-                    if (dlqCount > (crawlerCfg.MaxDlqEventsCount ?? 10000) &&
+                    if (dlqCount > (crawlerCfg.MaxDlqEventsCount ?? CrawlerCfgConstants.MaxDlqEventsCount) &&
                         !crawlerCfg.ContinueIndexerOnDlqOverflow)
                     {
                         // Both blocks are completed before throwing so no further contexts are
@@ -67,7 +68,7 @@ public class CrawlerPipeline : IDisposable
                         _processBlock.Complete();
                         _bufferBlock.Complete();
                         throw new IndexerException(string.Format(Resources.DeadLetterQueueOverflowError, dlqCount,
-                            crawlerCfg.MaxDlqEventsCount ?? 10000));
+                            crawlerCfg.MaxDlqEventsCount ?? CrawlerCfgConstants.MaxDlqEventsCount));
                     }
 
                     await getEvent(context, serviceProvider, cancellationToken);
