@@ -165,13 +165,13 @@ internal static class CrawlerHelper
 
         // The position in idEvents is taken as the index into events, so both lists must be in the
         // same order.
-        var id = idEvents.IndexOf(searchId);
-        if (id == -1)
+        var index = idEvents.IndexOf(searchId);
+        if (index == -1)
         {
             throw new InvalidOperationException($"GetEventById => entityId {searchId} not found in list events");
         }
 
-        return events[id];
+        return events[index];
     }
 
     /// <summary>

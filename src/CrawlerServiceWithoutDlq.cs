@@ -419,13 +419,13 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler
 
                 foreach (var child in objects)
                 {
-                    var per = (singleObjectType.GetField(prop.GetName)
+                    var relationValue = (singleObjectType.GetField(prop.GetName)
                                ?? throw new NotSupportedException())
                         .GetValue(child);
                     // A relation without a value has nothing to fill.
-                    if (per is null) continue;
+                    if (relationValue is null) continue;
 
-                    await SetCustomAsync(metadata, childEntity, childEntityType, per, dataConnector, files, cancellationToken);
+                    await SetCustomAsync(metadata, childEntity, childEntityType, relationValue, dataConnector, files, cancellationToken);
 
                 }
             }

@@ -64,9 +64,9 @@ public class EventsDataBuffer<TEvent>
 		{
 				lock (_lockObject)
 				{
-						foreach (var graphQlEvent in events)
+						foreach (var queueEvent in events)
 						{
-								if (_dictionary.TryGetValue(graphQlEvent, out var container))
+								if (_dictionary.TryGetValue(queueEvent, out var container))
 								{
 										container.IsCompleted = true;
 								}

@@ -92,8 +92,8 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler.Pipeline
             var sourceMetadata = await _sourceMetadataService.GetMetadataAsync(cancellationToken);
 
             // NameInSource both picks the connector context type and serves as the query criteria.
-            var criteriaAndIdString = entity.NameInSource;
-            var dataConnectorContextType = _dataConnector.GetContextType(criteriaAndIdString);
+            var nameInSource = entity.NameInSource;
+            var dataConnectorContextType = _dataConnector.GetContextType(nameInSource);
 
             var dynamicType = _metadataTypeBuilder.GetDynamicType(sourceMetadata, entity, dataConnectorContextType);
             var expressionParameter =
@@ -146,7 +146,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler.Pipeline
                 long sumQueryLength = 0;
 
                 var objects = await _dataConnector.GetObjectsQuery(
-                    criteriaAndIdString,
+                    nameInSource,
                     wherePrimaryKeyExpression,
                     null,
                     expressionParameter,
@@ -290,7 +290,7 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler.Pipeline
                 cancellationToken.ThrowIfCancellationRequested();
 
                 foreach (var obj in await _dataConnector.GetObjectsQuery(
-                    criteriaAndIdString,
+                    nameInSource,
                     wherePrimaryKeyExpression,
                     selectExpression,
                     expressionParameter,
@@ -346,11 +346,11 @@ namespace Briraria.Platform.Search.Indexer.Services.Crawler.Pipeline
 
             // Events for deleted ids are also put on the last context, so they are acknowledged
             // along with it.
-            foreach (var responseError in objectsToDelete)
+            foreach (var deletedId in objectsToDelete)
             {
-                if (eventStringIdMap.TryGetValue(responseError, out var foundEvent))
+                if (eventStringIdMap.TryGetValue(deletedId, out var foundEvents))
                 {
-                    currentEventContext.Events.AddRange(foundEvent);
+                    currentEventContext.Events.AddRange(foundEvents);
                 }
             }
             cancellationToken.ThrowIfCancellationRequested();
